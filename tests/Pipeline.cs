@@ -12,11 +12,17 @@ namespace GroundImporter.Tests
 	/// </summary>
 	static class Pipeline
 	{
-		public static string CopyToTemp(string mesh)
+		public static string NewTempDirectory()
 		{
 			string dir = Path.Combine(Path.GetTempPath(), "GroundImporterTests", Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(dir);
-			string file = Path.Combine(dir, mesh);
+			return dir;
+		}
+
+		/// <summary>Copies a test mesh to a folder of its own, where makeImage may write.</summary>
+		public static string CopyToTemp(string mesh)
+		{
+			string file = Path.Combine(NewTempDirectory(), mesh);
 			File.Copy(Path.Combine(AppContext.BaseDirectory, mesh), file);
 			return file;
 		}
