@@ -161,18 +161,19 @@ namespace GroundImporter
 						var ID1 = indices[j + 1];	//奥
 						var ID2 = indices[j + 2];	//右
 
-						var v0 = vertices[ID0];	//左
-						var v1 = vertices[ID1];	//奥
-						var v2 = vertices[ID2];	//右
+						// Positions are in the mesh's own space; AbsoluteTransform places them as drawn.
+						var v0 = Vector3.Transform(vertices[ID0], mesh.AbsoluteTransform);	//左
+						var v1 = Vector3.Transform(vertices[ID1], mesh.AbsoluteTransform);	//奥
+						var v2 = Vector3.Transform(vertices[ID2], mesh.AbsoluteTransform);	//右
 						var n0 = normals[ID0];	//左
 						var n1 = normals[ID1];	//奥
 						var n2 = normals[ID2];	//右
 						this.TriangleList.Add(
 							new Triangle()
 							{
-							vx=new Vector3[]{vertices[ID0],
-							vertices[ID1],
-							vertices[ID2]}
+							vx=new Vector3[]{v0,
+							v1,
+							v2}
 							});
 					}
 				}

@@ -37,6 +37,17 @@ namespace GroundImporter.Tests
 		}
 
 		[Fact]
+		public void HeightGridIsBuiltWhereTheMeshIsPlaced()
+		{
+			// tests/placed.x: the plane y = 0.1 x over 100 x 100 in a frame that scales it by 2 and
+			// moves it by (1000, 50, 0), so the model stands at X 1000..1200, Y 50..70.
+			HeightMapSetter setter = Pipeline.Build(Pipeline.CopyToTemp("placed.x"), 2);
+
+			Assert.Equal(new float[] { 1000, 1200, -200, 0, 50, 70, 200, 200, 20 }, setter.P_pos);
+			Assert.Equal(new float[] { 50, 60 }, setter.HeightMap[1]);
+		}
+
+		[Fact]
 		public void UnHitFillFillsAHoleFromItsNeighboursOrLeavesMinValue()
 		{
 			// tests/hole.x: the plane y = 0.1 X over 300 x 300, with its centre square (100..200)
