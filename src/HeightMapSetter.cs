@@ -29,8 +29,8 @@ namespace GroundImporter
 			int _floorZ = (int)Math.Floor(z);
 
 			//※上下左右に1マスずつ空けてあるので、上下左右を参照するため
-			bool XZInLandFlg = (_floorX > 1 && _floorX < HeightMap[0].Length - 1)
-				&& (_floorZ > 1 && _floorZ < HeightMap.Length - 1);
+			bool XZInLandFlg = (_floorX > 0 && _floorX < HeightMap[0].Length - 1)
+				&& (_floorZ > 0 && _floorZ < HeightMap.Length - 1);
 			if (XZInLandFlg == false) return ret;
 
 			//Z方向での値を保持
