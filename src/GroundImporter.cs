@@ -352,7 +352,7 @@ namespace GroundImporter
 		{
 			#region PictureDraw
 
-			Bitmap bmp = new Bitmap(putObj.HeightMap[0].Length, putObj.HeightMap.Length);
+			using Bitmap bmp = new Bitmap(putObj.HeightMap[0].Length, putObj.HeightMap.Length);
 
 			byte gray;
 			// Loops use Dividecount and assume the map is square at that size.
@@ -361,11 +361,11 @@ namespace GroundImporter
 				for (int x = 0; x < Dividecount; x++)
 				{
 					float height = this.putObj.HeightMap[z][x] - this.putObj.P_pos[(int)Ground_Pos_ID.Y_min];
-					// Maps height to 0..1 over the Y range; a float.MinValue fill or a zero Y
-					// extent does not give a gray in 0..255.
+					// Maps height to 0..1 over the Y range; a float.MinValue fill is clamped to
+					// black, and a zero Y extent gives NaN, which has no gray.
 					height /= this.putObj.P_pos[(int)Ground_Pos_ID.Y_MintoMax];
 
-					gray = (byte)(255 * height);
+					gray = (byte)MathHelper.Clamp(255 * height, 0, 255);
 
 					// Both axes are flipped, so grid cell (0,0) is written to the image's
 					// bottom-right pixel.
@@ -375,7 +375,6 @@ namespace GroundImporter
 				}
 			}
 			bmp.Save(filename, ImageFormat.Png);
-			bmp.Dispose();
 			#endregion
 		}
 
