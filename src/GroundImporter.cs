@@ -144,6 +144,8 @@ namespace GroundImporter
 			MeshContent mesh = node as MeshContent;
 			if (mesh != null)
 			{
+				// Positions are in the mesh's own space; AbsoluteTransform places them as drawn.
+				Matrix absoluteTransform = mesh.AbsoluteTransform;
 				foreach (var geom in mesh.Geometry)
 				{
 					
@@ -161,10 +163,9 @@ namespace GroundImporter
 						var ID1 = indices[j + 1];	//奥
 						var ID2 = indices[j + 2];	//右
 
-						// Positions are in the mesh's own space; AbsoluteTransform places them as drawn.
-						var v0 = Vector3.Transform(vertices[ID0], mesh.AbsoluteTransform);	//左
-						var v1 = Vector3.Transform(vertices[ID1], mesh.AbsoluteTransform);	//奥
-						var v2 = Vector3.Transform(vertices[ID2], mesh.AbsoluteTransform);	//右
+						var v0 = Vector3.Transform(vertices[ID0], absoluteTransform);	//左
+						var v1 = Vector3.Transform(vertices[ID1], absoluteTransform);	//奥
+						var v2 = Vector3.Transform(vertices[ID2], absoluteTransform);	//右
 						var n0 = normals[ID0];	//左
 						var n1 = normals[ID1];	//奥
 						var n2 = normals[ID2];	//右
