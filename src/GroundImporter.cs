@@ -1,6 +1,3 @@
-#define NOHIDECS
-#define BMP_OUTPUT
-
 using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;

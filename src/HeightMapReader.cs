@@ -1,6 +1,3 @@
-#define LITEBLOOM
-
-
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 
