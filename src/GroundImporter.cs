@@ -95,7 +95,7 @@ namespace GroundImporter
 			var ret = base.Process(input, context);
 			putObj = new HeightMapSetter();
 			putObj.SetedFact = new float[2];
-			putObj.P_pos = new float[9];
+			putObj.P_pos = new float[(int)Ground_Pos_ID.maxval];
 			// Each max starts at float.MinValue and each min at float.MaxValue so the first vertex
 			// getmaxes sees sets both bounds.
 			putObj.P_pos[(int)Ground_Pos_ID.X_max] = float.MinValue;
