@@ -16,8 +16,8 @@ namespace GroundImporter
 		public float GetLandHeight(ref Vector3 _Pos)
 		{
 			float ret = 0;
-			float one;//Z方向での値を保持
-			float two;//x方向での値を保持
+			float left;//Z方向での値を保持
+			float right;//x方向での値を保持
 			 
 			// Scales world X into grid cells: SetedFact[0] is DivideCount divided by the X extent,
 			// so with an extent of 512 and 1024 cells a point 3.5 units past X_min lands at x =
@@ -34,36 +34,36 @@ namespace GroundImporter
 			if (XZInLandFlg == false) return ret;
 
 			//Z方向での値を保持
-			float one_one = HeightMap[_floorZ][_floorX];//左下
+			float lowerLeft = HeightMap[_floorZ][_floorX];//左下
 			// The fraction along Z between rows _floorZ and _floorZ + 1; it is used only after the
 			// bounds check, so z is positive here.
-			float one_two = z % 1;
-			float one_tree = HeightMap[_floorZ + 1][_floorX];//左上
+			float fractionZ = z % 1;
+			float upperLeft = HeightMap[_floorZ + 1][_floorX];//左上
 
 			//x方向での値を保持
-			float two_one = HeightMap[_floorZ][_floorX + 1];//右下
-			float two_tree = HeightMap[_floorZ + 1][_floorX + 1];//右上
+			float lowerRight = HeightMap[_floorZ][_floorX + 1];//右下
+			float upperRight = HeightMap[_floorZ + 1][_floorX + 1];//右上
 
-			float three = x % 1;
+			float fractionX = x % 1;
 
 			//中間点の求める(1)
-			if (one_two != 0)
+			if (fractionZ != 0)
 			{
-				one = MathHelper.Lerp(one_one, one_tree, one_two);
-				two = MathHelper.Lerp(two_one, two_tree, one_two);
+				left = MathHelper.Lerp(lowerLeft, upperLeft, fractionZ);
+				right = MathHelper.Lerp(lowerRight, upperRight, fractionZ);
 			}
 			else
 			{
-				one = one_one;
-				two = two_one;
+				left = lowerLeft;
+				right = lowerRight;
 			}
 
 			//中間点の求める(2)
-			if (three != 0)
+			if (fractionX != 0)
 			{
-				ret = MathHelper.Lerp(one, two, three);
+				ret = MathHelper.Lerp(left, right, fractionX);
 			}
-			else ret = one;
+			else ret = left;
 
 			return ret;
 		}
