@@ -218,7 +218,7 @@ namespace GroundImporter
 			// Buckets a triangle by its first vertex only. Any bucket whose corner lies within
 			// BpoSegment1 + BpoSegment2 of that vertex gets it, so a triangle can sit in several
 			// buckets.
-			foreach (var Triangle in TriangleList)
+			foreach (var triangle in TriangleList)
 			{
 				float zi, xi;
 				bool flg = false;
@@ -227,7 +227,7 @@ namespace GroundImporter
 				for (int i = 0; i < BpoLists.Length; i++)
 				{
 					zi = putObj.P_pos[(int)Ground_Pos_ID.Z_min] + i * BpoSegment1;
-					zi = Triangle.vx[0].Z - zi;
+					zi = triangle.vx[0].Z - zi;
 
 					if (Math.Abs(zi) < BpoSegment1 + BpoSegment2)
 					{
@@ -235,11 +235,11 @@ namespace GroundImporter
 						{
 							//0を正しいかどうかの判定にしていい理由は、DivideTriangle()ではすべての三角形を管理するためのリストを作ることで、もしあったらSucmessの判定にするため。
 							xi = putObj.P_pos[(int)Ground_Pos_ID.X_min] + j * BpoSegment1;
-							xi = Triangle.vx[0].X - xi;
+							xi = triangle.vx[0].X - xi;
 							if (Math.Abs(xi) < BpoSegment1 + BpoSegment2)
 							{
 								flg = true;
-								BpoLists[i][j].Add(Triangle);
+								BpoLists[i][j].Add(triangle);
 							}
 						}
 					}
