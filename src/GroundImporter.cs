@@ -109,12 +109,12 @@ namespace GroundImporter
 			{
 				TraverseHierarchy(input);
 				getmaxes();
-				// Only the outer array is made here; process2 fills each row.
+				// Only the outer array is made here; BuildHeightMap fills each row.
 				this.putObj.HeightMap = new float[DivideCount][];
-				process2();
+				BuildHeightMap();
 				if (this.makeimage)
 				{
-					Process3(input.Identity.SourceFilename + "_h.png");
+					SaveHeightImage(input.Identity.SourceFilename + "_h.png");
 				}
 			}
 			catch (Exception e)
@@ -200,7 +200,7 @@ namespace GroundImporter
 		{
 			// Coarse buckets of BpoSegment1 world units, e.g. an extent of 1000 gives 10 buckets
 			// plus one, so the extent's far end still has a bucket. This needs the extents set in
-			// process2 before it is called.
+			// BuildHeightMap before it is called.
 			this.divideFactX = (int)(putObj.P_pos[(int)Ground_Pos_ID.X_MintoMax] / BpoSegment1);
 			this.divideFactZ = (int)(putObj.P_pos[(int)Ground_Pos_ID.Z_MintoMax] / BpoSegment1);
 			this.BpoLists = new List<Triangle>[this.divideFactZ + 1][];
@@ -250,7 +250,7 @@ namespace GroundImporter
 			}
 		}
 
-		private void process2()
+		private void BuildHeightMap()
 		{
 			this.putObj.SetedFact = new float[2];
 
@@ -346,7 +346,7 @@ namespace GroundImporter
 			}
 		}
 
-		void Process3(string filename)
+		void SaveHeightImage(string filename)
 		{
 			#region PictureDraw
 
