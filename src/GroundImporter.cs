@@ -394,7 +394,7 @@ namespace GroundImporter
 
 			float zi, xi;
 
-			int _i = 0, j2 = 0;
+			int bucketZ = 0, bucketX = 0;
 
 			//A(左上)
 			for (int i = 0; i < BpoLists.Length; i++)
@@ -404,7 +404,7 @@ namespace GroundImporter
 
 				if (Math.Abs(zi) < BpoSegment1 + BpoSegment2)
 				{
-					_i = i;
+					bucketZ = i;
 
 					for (int j = 0; j < BpoLists[0].Length; j++)
 					{
@@ -414,7 +414,7 @@ namespace GroundImporter
 
 						if (Math.Abs(xi) < BpoSegment1 + BpoSegment2)
 						{
-							j2 = j;
+							bucketX = j;
 
 							foreach (var triangle in BpoLists[i][j])
 							{
@@ -439,14 +439,14 @@ namespace GroundImporter
 			// the first bucket that has a hit.
 			if (!hitflg)
 			{
-				int _maxZ = Math.Min(_i + 2, BpoLists.Length), _minZ = Math.Max(_i - 1, 0),
-					_maxX = Math.Min(j2 + 2, BpoLists[0].Length), _minX = Math.Max(j2 - 1, 0);
+				int _maxZ = Math.Min(bucketZ + 2, BpoLists.Length), _minZ = Math.Max(bucketZ - 1, 0),
+					_maxX = Math.Min(bucketX + 2, BpoLists[0].Length), _minX = Math.Max(bucketX - 1, 0);
 
 				for (int i = _minZ; i < _maxZ; i++)
 				{
 					for (int j = _minX; j < _maxX; j++)
 					{
-						if (!(i == _i && j == j2))
+						if (!(i == bucketZ && j == bucketX))
 						{
 
 							foreach (var triangle in BpoLists[i][j])
